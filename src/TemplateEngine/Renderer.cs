@@ -289,10 +289,10 @@ public class Renderer
                 yield return template[i..markerStart];
             markerStart += "${".Length;
 
-            var markerStop = markerStart;
+            var markerStop = markerStart - 2;
             do
             {
-                markerStop = template.IndexOf("}", markerStop);
+                markerStop = template.IndexOf("}", markerStop + 2);
                 if (markerStop < 0)
                     throw new Exception("cannot find end marker");
             } while (markerStop < template.Length - 1 && template[markerStop + 1] == '}');

@@ -44,6 +44,11 @@ public class RendererTests {
 	}
 
 	[Fact]
+	public void PlainText_DoubledBraceInAMarker_IsAnEscapedBrace() {
+		Assert.Equal("[{x}:5]", Renderer.ReplaceStringsInPlainText("[${Price:{x}}}]", new Data()));
+	}
+
+	[Fact]
 	public void Svg_FromString_GivesTheSvgElementAlone() {
 		var svg = Renderer.RenderSvgFromString("<svg width=\"${Best.Qty}\"><text>${Name}</text></svg>", new Data());
 		Assert.Equal("<svg width=\"3\"><text>Ann</text></svg>", svg);
