@@ -179,11 +179,11 @@ public class Renderer
 
             foreach (var attr in element.Attributes)
             {
-                if (TryReplace(attr.Value, lookup, out var replaced))
+                if (!element.HasAttribute("source") && TryReplace(attr.Value, lookup, out var replaced))
                     attr.Value = replaced;
             }
 
-            if (n == "img" && InlineImages)
+            if (n == "img" && InlineImages && !element.HasAttribute("source"))
             {
                 element.SetAttribute("src", InlineImage.InlineImageForSrc(element.GetAttribute("src")!, LoadFile));
             }

@@ -30,11 +30,11 @@ public class RendererTests {
 	[Fact]
 	public void Html_FromString_ReplacesMarkersAndAppliesTemplateElements() {
 		var html = Html("<p>${Name} ${Best.Name} ${When:yyyy-MM-dd} ${Greet(\"bob\")} ${Price:c}</p>"
-			+ "<ul><li source=\"Items\">${Name}=${Qty}</li></ul><i if=\"Flag\">yes</i><i if=\"!Flag\">no</i>"
+			+ "<ul><li source=\"Items\" title=\"${Name}\">${Name}=${Qty}</li></ul><i if=\"Flag\">yes</i><i if=\"!Flag\">no</i>"
 			+ "<fragment><u>${Name}</u></fragment><div id=\"r\"><s>${Best.Qty}</s></div><ref idref=\"r\"></ref>"
 			+ "<placeholder replacement=\"Markup\"></placeholder>");
 		Assert.Equal("<html><head></head><body><p>Ann pen 2026-01-02 hi bob c:5</p>"
-			+ "<ul><li>a=1</li><li>b=2</li></ul><i>no</i>"
+			+ "<ul><li title=\"a\">a=1</li><li title=\"b\">b=2</li></ul><i>no</i>"
 			+ "<u>Ann</u><div id=\"r\"><s>3</s></div><div><s>3</s></div><b>bold</b></body></html>", html);
 	}
 
@@ -59,16 +59,19 @@ public class RendererTests {
 		var dir = Directory.CreateTempSubdirectory().FullName;
 		var image = "<svg xmlns=\"http://www.w3.org/2000/svg\"/>";
 		File.WriteAllText(Path.Combine(dir, "logo.svg"), image);
-		File.WriteAllText(Path.Combine(dir, "mail.html"),
-			"<html><body><subject>Hello ${Name}</subject><p>Dear ${Name}</p><img src=\"logo.svg\"></body></html>");
+		File.WriteAllText(Path.Combine(dir, "pen.svg"), image);
+		File.WriteAllText(Path.Combine(dir, "mail.html"), "<html><body><subject>Hello ${Name}</subject><p>Dear ${Name}</p>"
+			+ "<img src=\"logo.svg\"><img source=\"Best\" src=\"${Name}.svg\"></body></html>");
 
 		Renderer.RenderEMailFromFile(Path.Combine(dir, "mail.html"), new Data(), out var html, out var text, out var subject);
 
 		Assert.Equal("Hello Ann", subject);
 		Assert.Equal("Dear Ann", text);
-		var src = Renderer.HtmlDocFromString(html).QuerySelector("img")!.GetAttribute("src")!;
-		Assert.StartsWith("data:image/svg+xml;base64,", src);
-		Assert.Equal(image, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])));
+		foreach (var img in Renderer.HtmlDocFromString(html).QuerySelectorAll("img")) {
+			var src = img.GetAttribute("src")!;
+			Assert.StartsWith("data:image/svg+xml;base64,", src);
+			Assert.Equal(image, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])));
+		}
 	}
 
 	[Theory]
