@@ -177,18 +177,18 @@ public class Renderer
                 }
             }
 
+            var attr_source = element.Attributes["source"]?.Value;
             foreach (var attr in element.Attributes)
             {
-                if (!element.HasAttribute("source") && TryReplace(attr.Value, lookup, out var replaced))
+                if (attr_source == null && TryReplace(attr.Value, lookup, out var replaced))
                     attr.Value = replaced;
             }
 
-            if (n == "img" && InlineImages && !element.HasAttribute("source"))
+            if (n == "img" && InlineImages && attr_source == null)
             {
                 element.SetAttribute("src", InlineImage.InlineImageForSrc(element.GetAttribute("src")!, LoadFile));
             }
 
-            var attr_source = element.Attributes["source"]?.Value;
             if (attr_source != null)
             {
                 var method = GetMethodArgs(ref attr_source);
