@@ -67,7 +67,9 @@ public class RendererTests {
 
 		Assert.Equal("Hello Ann", subject);
 		Assert.Equal("Dear Ann", text);
-		foreach (var img in Renderer.HtmlDocFromString(html).QuerySelectorAll("img")) {
+		var imgs = Renderer.HtmlDocFromString(html).QuerySelectorAll("img");
+		Assert.Equal(2, imgs.Length);
+		foreach (var img in imgs) {
 			var src = img.GetAttribute("src")!;
 			Assert.StartsWith("data:image/svg+xml;base64,", src);
 			Assert.Equal(image, System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])));
