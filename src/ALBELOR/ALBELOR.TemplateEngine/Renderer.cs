@@ -51,7 +51,7 @@ public class Renderer
         return Replace(template!, LookupWrapper.Create(data));
     }
 
-    public static IHtmlDocument HtmlDocFromFile(string file) => HtmlDocFromString(System.IO.File.ReadAllText(file));
+    public static IHtmlDocument HtmlDocFromFile(string file) => HtmlDocFromString(File.ReadAllText(file));
 
     public static IHtmlDocument HtmlDocFromString(string html)
     {
@@ -62,7 +62,7 @@ public class Renderer
 
     static Func<string, byte[]> LoadBytesFromTemplatePathFunc(string templatePath) => fileName =>
     {
-        return System.IO.File.ReadAllBytes(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(templatePath)!, fileName));
+        return File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(templatePath)!, fileName));
     };
 
     public static IDocument RenderDocFromFile<T>(string templatePath, T data, bool inlineImages = false, Languages language = Languages.Undefined)
