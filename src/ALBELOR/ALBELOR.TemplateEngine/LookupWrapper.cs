@@ -37,7 +37,7 @@ namespace ALBELOR.TemplateEngine {
 		public override object? Lookup(string name, string[] args) {
 			if (Data is null) return null;
 
-			var type = Data!.GetType();
+			var type = Data.GetType();
 			// lookup properties in the form person.addresses.0.city
 			var dot = name.IndexOf('.');
 			if (dot > 0) {
@@ -47,7 +47,7 @@ namespace ALBELOR.TemplateEngine {
 				var r = LookupWrapper.Create(nestedData);
 				return r?.Lookup(rest, args);
 			}
-			if (args is null) return (GetPropertyOrFieldValue(name, type));
+			if (args is null) return GetPropertyOrFieldValue(name, type);
 
 			// lookup methods
 			var minfo = GetMethodInfo(new(name, args.Length), type);

@@ -48,16 +48,14 @@ public class Renderer
     {
         if (template == null)
             return template;
-        return Replace(template!, LookupWrapper.Create(data));
+        return Replace(template, LookupWrapper.Create(data));
     }
 
     public static IHtmlDocument HtmlDocFromFile(string file) => HtmlDocFromString(File.ReadAllText(file));
 
     public static IHtmlDocument HtmlDocFromString(string html)
     {
-        var parser = new HtmlParser();
-        var doc = parser.ParseDocument(html);
-        return doc;
+        return new HtmlParser().ParseDocument(html);
     }
 
     static Func<string, byte[]> LoadBytesFromTemplatePathFunc(string templatePath) => fileName =>
