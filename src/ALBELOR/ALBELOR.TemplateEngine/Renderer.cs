@@ -135,10 +135,10 @@ public class Renderer
     private IHtmlDocument Render(IHtmlDocument doc, LookupWrapper? lookup)
     {
         var htmlElement = doc.Children.OfType<IHtmlHtmlElement>().FirstOrDefault();
-        var langCodes = htmlElement?.Attributes["lang"]?.Value?.Split([',', ';', ' '])?.Select(LanguageFromCode)?.ToArray();
-        if (langCodes != null && langCodes.Any(l => l == Language) == false)
+        var languages = htmlElement?.Attributes["lang"]?.Value?.Split([',', ';', ' '])?.Select(LanguageFromCode)?.ToArray();
+        if (languages != null && languages.Any(l => l == Language) == false)
         {
-            this.Language = langCodes.FirstOrDefault();
+            this.Language = languages.FirstOrDefault();
         }
         return (IHtmlDocument)RenderNode(doc, lookup).FirstOrDefault()!;
     }
