@@ -72,11 +72,11 @@ public class Renderer
     {
         var doc = RenderDocFromFile(templatePath, data, inlineImages, language);
 
-        var titleNode = doc.Body?.Children?.FirstOrDefault(e => string.Compare(e.TagName, "subject", true) == 0);
-        if (titleNode != null)
+        var subjectNode = doc.Body?.Children?.FirstOrDefault(e => string.Compare(e.TagName, "subject", true) == 0);
+        if (subjectNode != null)
         {
-            doc.Body!.RemoveChild(titleNode);
-            subject = titleNode.TextContent;
+            doc.Body!.RemoveChild(subjectNode);
+            subject = subjectNode.TextContent;
         }
         else
         {
