@@ -166,8 +166,8 @@ public class Renderer
                 var replacement = element.Attributes["replacement"]?.Value;
                 if (replacement != null)
                 {
-                    var method = GetMethodArgs(ref replacement);
-                    if (lookup?.Lookup(replacement, method) is string replacement_val)
+                    var args = GetMethodArgs(ref replacement);
+                    if (lookup?.Lookup(replacement, args) is string replacement_val)
                     {
                         var newNodes = new HtmlParser().ParseFragment(replacement_val, element);
                         element.ReplaceWith(newNodes.ToArray());
@@ -189,8 +189,8 @@ public class Renderer
 
             if (attr_source != null)
             {
-                var method = GetMethodArgs(ref attr_source);
-                if (lookup?.Lookup(attr_source, method) is not { } value)
+                var args = GetMethodArgs(ref attr_source);
+                if (lookup?.Lookup(attr_source, args) is not { } value)
                     return Array.Empty<INode>();
 
                 return (value is System.Collections.IEnumerable items
@@ -218,9 +218,9 @@ public class Renderer
             if (attr_if != null)
             {
                 var negate = attr_if.StartsWith("!");
-                var method = GetMethodArgs(ref attr_if);
+                var args = GetMethodArgs(ref attr_if);
 
-                var state = lookup?.Lookup(negate ? attr_if[1..attr_if.Length] : attr_if, method)
+                var state = lookup?.Lookup(negate ? attr_if[1..attr_if.Length] : attr_if, args)
                     is not null and (not bool or true);
                 if (negate ? state : !state)
                     return Array.Empty<INode>();
@@ -298,8 +298,8 @@ public class Renderer
             var markerFormat_separatorIndex = fieldContent.IndexOf(":");
             var markerName = markerFormat_separatorIndex < 0 ? fieldContent : fieldContent[..markerFormat_separatorIndex];
             var markerFormat = markerFormat_separatorIndex < 0 ? null : fieldContent[(markerFormat_separatorIndex + 1)..];
-            var method = GetMethodArgs(ref markerName);
-            if (TryFormatValue(lookup?.Lookup(markerName, method), markerFormat, out var value))
+            var args = GetMethodArgs(ref markerName);
+            if (TryFormatValue(lookup?.Lookup(markerName, args), markerFormat, out var value))
                 yield return value;
             i = markerStop + 1;
         }
