@@ -176,17 +176,6 @@ public class Renderer
             }
 
             var attr_source = element.Attributes["source"]?.Value;
-            foreach (var attr in element.Attributes)
-            {
-                if (attr_source == null && TryReplace(attr.Value, lookup, out var replaced))
-                    attr.Value = replaced;
-            }
-
-            if (n == "img" && InlineImages && attr_source == null)
-            {
-                element.SetAttribute("src", InlineImage.InlineImageForSrc(element.GetAttribute("src")!, LoadFile));
-            }
-
             if (attr_source != null)
             {
                 var args = GetMethodArgs(ref attr_source);
@@ -198,6 +187,17 @@ public class Renderer
                     : new[] { value })
                     .SelectMany(item => RenderNode(GetCleanedElementCopy(element), LookupWrapper.Create(item)))
                     .ToArray();
+            }
+
+            foreach (var attr in element.Attributes)
+            {
+                if (TryReplace(attr.Value, lookup, out var replaced))
+                    attr.Value = replaced;
+            }
+
+            if (n == "img" && InlineImages)
+            {
+                element.SetAttribute("src", InlineImage.InlineImageForSrc(element.GetAttribute("src")!, LoadFile));
             }
 
             var attr_lang = element.Attributes["lang"]?.Value;
